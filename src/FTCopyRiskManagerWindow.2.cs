@@ -426,7 +426,9 @@ namespace NinjaTrader.NinjaScript.AddOns
 
             // Stop passes a fixed reason string, which sets apart a user stop from stops requested
             // elsewhere with other reasons.
-            refreshButton.Click += delegate { RefreshAccounts(); };
+            // A window that views another group's locks reads the risk file again first, so the
+            // accounts released by that group's reset are freed here too.
+            refreshButton.Click += delegate { if (externalRiskView) LoadExternalBlockedAccountsOnly(); RefreshAccounts(); };
             startButton.Click += delegate { StartCopier(); };
             stopButton.Click += delegate { StopCopier("Detenido por usuario"); };
 

@@ -109,6 +109,44 @@ namespace NinjaTrader.NinjaScript.AddOns
 		/// </summary>
 		private readonly HashSet<Order> followerProtectiveOrderRefs = new HashSet<Order>(new FTRiskReferenceComparer<Order>());
         private readonly object sync = new object();
+		private System.Windows.Controls.Button newGroupButton;
+		private System.Windows.Controls.Button refreshButton;
+		private System.Windows.Controls.Button startButton;
+		private System.Windows.Controls.Button stopButton;
+		private System.Windows.Controls.Button acceptRiskButton;
+		private System.Windows.Controls.TextBlock copierStateText;
+		private System.Windows.Controls.TextBlock riskLockStatusText;
+		private System.Windows.Controls.TextBlock statusText;
+		private System.Windows.Controls.Border copierStateBadge;
+		private System.Windows.Controls.TextBox groupNameBox;
+		private System.Windows.Controls.TextBox instrumentLabelBox;
+		private System.Windows.Controls.TextBox filterBox;
+		private System.Windows.Controls.TextBox logBox;
+		private System.Windows.Controls.ComboBox masterCombo;
+		private System.Windows.Controls.ComboBox riskResetModeCombo;
+		private System.Windows.Controls.CheckBox riskEnabledCheck;
+		private System.Windows.Controls.StackPanel followerRowsPanel;
+		private System.Windows.Controls.ScrollViewer followersScroll;
+		private Account master;
+		private bool running;
+		private bool riskEnabled;
+		private bool riskAccepted;
+		private bool externalRiskView;
+		private bool accountEventsSubscribed;
+		/// <summary>
+		/// Counter behind the "M000001" master order keys.
+		/// </summary>
+		private int masterKeySequence;
+		private System.Windows.Threading.DispatcherTimer riskResetTimer;
+		/// <summary>
+		/// Shared by every window and guarded by persistentRiskOwnerSync: only the first window
+		/// restores the saved risk lock, and each later group only loads the accounts it blocked.
+		/// </summary>
+		private static bool persistentRiskOwnerClaimed;
+		/// <summary>
+		/// Blank placeholder for the header logo: a 1x1 transparent PNG.
+		/// </summary>
+		private const string FatLogoBase64 = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAAC0lEQVR4nGNgAAIAAAUAAXpeqz8AAAAASUVORK5CYII=";
 
         public FTCopyRiskManagerWindow()
         {
@@ -125,6 +163,23 @@ namespace NinjaTrader.NinjaScript.AddOns
             riskResetTimer.Interval = TimeSpan.FromSeconds(15);
             riskResetTimer.Tick += (s, e) => { CheckRiskSessionReset(); };
             riskResetTimer.Start();
+        }
+    }
+
+    /// <summary>
+    /// Compares by reference identity, so two distinct objects never collide even if they compare
+    /// equal.
+    /// </summary>
+    public sealed class FTRiskReferenceComparer<T> : IEqualityComparer<T> where T : class
+    {
+        public bool Equals(T x, T y)
+        {
+            return ReferenceEquals(x, y);
+        }
+
+        public int GetHashCode(T obj)
+        {
+            return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(obj);
         }
     }
 }
