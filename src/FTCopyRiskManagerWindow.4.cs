@@ -189,6 +189,12 @@ namespace NinjaTrader.NinjaScript.AddOns
             foreach (TextBox tb in riskClosedBoxes.Values) tb.IsEnabled = !locked && !running;
             foreach (TextBox tb in riskFloatingBoxes.Values) tb.IsEnabled = !locked && !running;
             foreach (TextBox tb in riskMaxContractBoxes.Values) tb.IsEnabled = !locked && !running;
+            // Account refresh stays disabled while risk is accepted, since the account set is
+            // locked.
+            if (refreshButton != null) refreshButton.IsEnabled = !locked && !running;
+            if (filterBox != null) filterBox.IsEnabled = !locked && !running;
+            if (groupNameBox != null) groupNameBox.IsEnabled = !locked && !running;
+            if (instrumentLabelBox != null) instrumentLabelBox.IsEnabled = !locked && !running;
 
             // This pass runs after the general one so that it overrides it. Blocked accounts are
             // unchecked and disabled even when this window is unlocked.
@@ -506,13 +512,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             activeFollowerManagementModes.Clear();
             startButton.IsEnabled = true;
             stopButton.IsEnabled = false;
-            // Account refresh stays disabled while risk is accepted, since the account set is
-            // locked.
-            refreshButton.IsEnabled = !riskAccepted;
             if (followersScroll != null) followersScroll.IsEnabled = true;
-            if (filterBox != null) filterBox.IsEnabled = !riskAccepted;
-            if (groupNameBox != null) groupNameBox.IsEnabled = !riskAccepted;
-            if (instrumentLabelBox != null) instrumentLabelBox.IsEnabled = !riskAccepted;
             foreach (ComboBox managementCombo in followerManagementSelectors.Values) managementCombo.IsEnabled = true;
             SetRiskConfigurationLocked(riskAccepted);
             string groupName = groupNameBox == null || string.IsNullOrWhiteSpace(groupNameBox.Text) ? "Grupo" : groupNameBox.Text.Trim();

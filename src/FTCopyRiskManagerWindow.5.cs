@@ -279,8 +279,9 @@ namespace NinjaTrader.NinjaScript.AddOns
 					if (pos == null || pos.MarketPosition == MarketPosition.Flat)
 						continue;
 
-					// Candidates must match instrument, action, type and name (case-insensitive);
-					// among them the nearest price wins. The used set keeps one follower order
+					// Candidates must match instrument, action, type and the replica name that
+					// SubmitReplica gave the master order (case-insensitive); among them the
+					// nearest price wins. The used set keeps one follower order
 					// from being linked to two master orders, and the first master order in
 					// snapshot order gets the first pick.
 					Order bestMatch = followerOrders
@@ -289,7 +290,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 							fo.Instrument.FullName == masterOrder.Instrument.FullName &&
 							fo.OrderAction == masterOrder.OrderAction &&
 							fo.OrderType == masterOrder.OrderType &&
-							string.Equals(fo.Name ?? "", masterOrder.Name ?? "", StringComparison.OrdinalIgnoreCase))
+							string.Equals(fo.Name ?? "", NaturalReplicaName(masterOrder, "Order"), StringComparison.OrdinalIgnoreCase))
 						.OrderBy(fo => ProtectionPriceDistance(fo, masterOrder))
 						.FirstOrDefault();
 
