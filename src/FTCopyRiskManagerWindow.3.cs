@@ -53,13 +53,8 @@ namespace NinjaTrader.NinjaScript.AddOns
         {
             if (followerRowsPanel == null) return;
             // Row state is captured by account name, case-insensitively, before the controls are
-            // cleared, so a rebuild keeps the user's ticks, ratios, modes and typed limits.
-            Dictionary<string,bool> oldState = new Dictionary<string,bool>(StringComparer.OrdinalIgnoreCase);
-            Dictionary<string,int> oldRatios = new Dictionary<string,int>(StringComparer.OrdinalIgnoreCase);
-            Dictionary<string,string> oldRiskClosed = new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
-            Dictionary<string,string> oldRiskFloating = new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
-            Dictionary<string,string> oldRiskMaxContracts = new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
-            Dictionary<string,int> oldManagementModes = new Dictionary<string,int>(StringComparer.OrdinalIgnoreCase);
+            // cleared, so a rebuild keeps the user's ticks, ratios, modes and typed limits. The
+            // dictionaries are fields, so rows hidden by the filter keep their last state.
             foreach (KeyValuePair<string,TextBox> kv in riskClosedBoxes) oldRiskClosed[kv.Key]=kv.Value.Text;
             foreach (KeyValuePair<string,TextBox> kv in riskFloatingBoxes) oldRiskFloating[kv.Key]=kv.Value.Text;
             foreach (KeyValuePair<string,TextBox> kv in riskMaxContractBoxes) oldRiskMaxContracts[kv.Key]=kv.Value.Text;

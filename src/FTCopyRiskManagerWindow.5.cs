@@ -646,6 +646,9 @@ namespace NinjaTrader.NinjaScript.AddOns
 
 			Position pos = FindPosition(follower, execution.Instrument);
 			int currentSigned = SignedQty(pos);
+			// Si el Master solo reduce o cierra, la cuenta no pasa de su propia posición.
+			if (masterPostSigned == 0 || Math.Sign(masterPostSigned) == Math.Sign(masterPreSigned))
+				qty = Math.Min(qty, Math.Abs(currentSigned));
 			// Buy and BuyToCover add to the signed position; any other action subtracts.
 			int actionSigned = execution.Order.OrderAction == OrderAction.Buy || execution.Order.OrderAction == OrderAction.BuyToCover ? qty : -qty;
 			int followerAfter = currentSigned + actionSigned;

@@ -85,7 +85,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                     // The projection is the absolute position plus the remaining quantity of other
                     // live same-direction orders plus this order's remainder. Example: long 2,
                     // another buy of 3 with 1 filled, this buy of 4 gives 2 + 2 + 4 = 8. With a
-                    // limit of 6 the order is cancelled.
+                    // limit of 6 the order is cancelled. A reversal counts only what passes zero.
                     int followerProjected = GetProjectedExposureExcludingCurrent(e.Order.Account, e.Order);
                     if (followerProjected > followerRiskProfile.MaxContracts)
                     {
@@ -408,9 +408,12 @@ namespace NinjaTrader.NinjaScript.AddOns
             bool buyAction = order.OrderAction == NinjaTrader.Cbi.OrderAction.Buy || order.OrderAction == NinjaTrader.Cbi.OrderAction.BuyToCover;
             bool sellAction = order.OrderAction == NinjaTrader.Cbi.OrderAction.Sell || order.OrderAction == NinjaTrader.Cbi.OrderAction.SellShort;
 
-            // Reducción pura no aumenta exposición.
+            // Reducción pura no aumenta exposición; una inversión solo cuenta lo que pasa de cero.
             if ((current > 0 && sellAction) || (current < 0 && buyAction))
-                return currentAbs;
+            {
+                int pastZero = Math.Max(0, order.Quantity - order.Filled) - currentAbs;
+                return pastZero > 0 ? pastZero : currentAbs;
+            }
 
             double existingPending = 0;
             try
@@ -455,9 +458,12 @@ namespace NinjaTrader.NinjaScript.AddOns
             bool buyAction = order.OrderAction == NinjaTrader.Cbi.OrderAction.Buy || order.OrderAction == NinjaTrader.Cbi.OrderAction.BuyToCover;
             bool sellAction = order.OrderAction == NinjaTrader.Cbi.OrderAction.Sell || order.OrderAction == NinjaTrader.Cbi.OrderAction.SellShort;
             // The master gets the same projection as a follower. A pure reduction returns the
-            // current absolute size unchanged.
+            // current absolute size unchanged; a reversal returns the size past zero.
             if ((SignedQty(pos) > 0 && sellAction) || (SignedQty(pos) < 0 && buyAction))
-                return current;
+            {
+                int pastZero = Math.Max(0, order.Quantity - order.Filled) - current;
+                return pastZero > 0 ? pastZero : current;
+            }
 
             double masterPending = 0;
             try
@@ -551,7 +557,8 @@ namespace NinjaTrader.NinjaScript.AddOns
         }
 
         /// <summary>
-        /// Same direction rule as IsOrderIncreasingExposure, but without the quantity argument.
+        /// Same direction rule as IsOrderIncreasingExposure, but without the quantity argument. An
+        /// opposite order whose remainder is larger than the position counts as increasing.
         /// </summary>
         private bool IsOrderIncreasingExposureNow(NinjaTrader.Cbi.Account account, NinjaTrader.Cbi.Order order)
         {
@@ -563,12 +570,14 @@ namespace NinjaTrader.NinjaScript.AddOns
             bool buyAction = order.OrderAction == NinjaTrader.Cbi.OrderAction.Buy || order.OrderAction == NinjaTrader.Cbi.OrderAction.BuyToCover;
             bool sellAction = order.OrderAction == NinjaTrader.Cbi.OrderAction.Sell || order.OrderAction == NinjaTrader.Cbi.OrderAction.SellShort;
 
+            // An opposite order larger than the position reverses it, which opens exposure.
+            int remaining = Math.Max(0, order.Quantity - order.Filled);
             if (current == 0)
                 return true;
             if (current > 0)
-                return buyAction;
+                return buyAction || remaining > current;
             if (current < 0)
-                return sellAction;
+                return sellAction || remaining > -current;
 
             return true;
         }

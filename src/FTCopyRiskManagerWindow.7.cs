@@ -96,7 +96,8 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         /// <summary>
         /// Returns how many contracts of the follower position are not yet covered by live reducing
-        /// orders on the same instrument. Returns 0 when the follower is flat, and 0 on null input.
+        /// orders on the same instrument. Returns int.MaxValue when the follower is flat, and 0 on
+        /// null input.
         /// </summary>
         private int GetAvailableExitBudget(Account follower, Order masterOrder, Order excludeFollowerOrder)
         {
@@ -105,7 +106,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             if (follower == null || masterOrder == null || masterOrder.Instrument == null) return 0;
 
             int currentPos = Math.Abs(SignedQty(FindPosition(follower, masterOrder.Instrument)));
-            if (currentPos <= 0) return 0;
+            if (currentPos <= 0) return int.MaxValue;
 
             bool sellLike = masterOrder.OrderAction == OrderAction.Sell || masterOrder.OrderAction == OrderAction.SellShort;
             bool buyLike = masterOrder.OrderAction == OrderAction.Buy || masterOrder.OrderAction == OrderAction.BuyToCover;
