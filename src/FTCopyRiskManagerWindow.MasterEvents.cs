@@ -432,7 +432,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 						return;
 					}
 
-					// FASE 3E - Riesgo interno del Master.
+					// Riesgo interno del Master.
 					// El módulo NO inventa reglas: si el cuadro FT_Copy_Risk ya estableció un límite
 					// y cerró/bloqueó al Master, aquí SOLO bloqueamos nuevas órdenes/replicas que
 					// aumentan la exposición hasta que quitemos expresamente la restricción.
@@ -760,7 +760,6 @@ namespace NinjaTrader.NinjaScript.AddOns
 					" | qty=" + execution.Quantity + " | price=" + execution.Price +
 					" | orderId=" + execution.OrderId + " | execId=" + execution.ExecutionId);
 
-				// FASE PRODUCCION-6:
 				// PositionUpdate es la única fuente para entradas/cargas positivas.
 				// Execution/Fill queda SOLO para reducciones Market reales sobre una posición
 				// vigente del Master.
@@ -841,7 +840,6 @@ namespace NinjaTrader.NinjaScript.AddOns
 
 			LogThreadSafe("MASTER POS " + instrumentName + " | prev=" + previous + " | current=" + current + " | copier=" + (running ? "ON" : "OFF"));
 
-			// FASE PRODUCCION-6:
 			// PositionUpdate es la fuente primaria de entrada/crecimiento.
 			// Execution/Fill se usa solo como reducción/reversión.
 			if (!running)
