@@ -58,7 +58,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             foreach (KeyValuePair<string,TextBox> kv in riskClosedBoxes) oldRiskClosed[kv.Key]=kv.Value.Text;
             foreach (KeyValuePair<string,TextBox> kv in riskFloatingBoxes) oldRiskFloating[kv.Key]=kv.Value.Text;
             foreach (KeyValuePair<string,TextBox> kv in riskMaxContractBoxes) oldRiskMaxContracts[kv.Key]=kv.Value.Text;
-            foreach (KeyValuePair<string,CheckBox> kv in followerChecks) oldState[kv.Key]=(kv.Value.IsChecked ?? false);
+            foreach (KeyValuePair<string,CheckBox> kv in followerChecks) oldChecked[kv.Key]=(kv.Value.IsChecked ?? false);
             foreach (KeyValuePair<string,ComboBox> kv in followerRatioSelectors)
             {
                 int ratio = 1;
@@ -115,7 +115,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 {
                     VerticalAlignment = VerticalAlignment.Center,
                     HorizontalAlignment = HorizontalAlignment.Center,
-                    IsChecked = (oldState.ContainsKey(a.Name) && oldState[a.Name])
+                    IsChecked = (oldChecked.ContainsKey(a.Name) && oldChecked[a.Name])
                 };
 
                 // Declared inside the loop, so each row's handler captures its own checkbox and

@@ -535,15 +535,15 @@ namespace NinjaTrader.NinjaScript.AddOns
                 return false;
             lock (copierOwnedOrderRefsSync)
             {
-                // Ownership is checked in this order: tracked references, the echo map, the
+                // Ownership is checked in this order: tracked references, the master-key map, the
                 // logical map, then the name prefix. Because of the prefix fallback, any order
                 // whose name starts with FT_ counts as copier-owned, FT_RISK_ orders included.
                 if (copierOwnedOrderRefs.Contains(order))
                     return true;
             }
 
-            if (orderMap.TryGetValue(account.Name, out var byEcho) &&
-                byEcho.Values.Any(o => object.ReferenceEquals(o, order)))
+            if (orderMap.TryGetValue(account.Name, out var byMasterKey) &&
+                byMasterKey.Values.Any(o => object.ReferenceEquals(o, order)))
                 return true;
 
             if (logicalOrderMap.TryGetValue(account.Name, out var byLogical) &&

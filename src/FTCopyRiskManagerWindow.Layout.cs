@@ -26,7 +26,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             SolidColorBrush muted = new SolidColorBrush(Color.FromRgb(86, 104, 136));
             SolidColorBrush border = new SolidColorBrush(Color.FromRgb(211, 221, 238));
             SolidColorBrush greenTxt = new SolidColorBrush(Color.FromRgb(22, 163, 74));
-            SolidColorBrush redTxt = new SolidColorBrush(Color.FromRgb(220, 38, 38));
+            SolidColorBrush red = new SolidColorBrush(Color.FromRgb(220, 38, 38));
             SolidColorBrush blue = new SolidColorBrush(Color.FromRgb(38, 99, 235));
             SolidColorBrush blueTxt = new SolidColorBrush(Color.FromRgb(64, 182, 255));
 
@@ -101,7 +101,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             // Starts red to match the stopped text inside it.
             copierStateBadge = new Border
             {
-                Background = redTxt,
+                Background = red,
                 CornerRadius = new CornerRadius(16),
                 Padding = new Thickness(14, 8, 14, 8),
                 Child = copierStateText
@@ -409,7 +409,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 Content = "DESACTIVAR",
                 Margin = new Thickness(0, 0, 12, 0),
                 Padding = new Thickness(16, 8, 16, 8),
-                Background = redTxt,
+                Background = red,
                 Foreground = Brushes.White,
                 FontWeight = FontWeights.Bold,
                 BorderThickness = new Thickness(0),

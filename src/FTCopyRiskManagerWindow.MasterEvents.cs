@@ -540,21 +540,21 @@ namespace NinjaTrader.NinjaScript.AddOns
 							e.OrderState == OrderState.TriggerPending)
 						{
 							// Validamos por clave exacta y por llave lógica.
-							Order follower = null;
+							Order followerOrder = null;
 							// The exact key is tried first, then the logical key. A live logical
 							// match is written back under the exact key so later events hit it
 							// directly.
 							if (map.ContainsKey(masterKey))
-								follower = map[masterKey];
+								followerOrder = map[masterKey];
 
-							if (follower == null && CanLogicalRelink(masterOrder) && logicalOrderMap[followerAccount.Name].ContainsKey(logicalKey))
+							if (followerOrder == null && CanLogicalRelink(masterOrder) && logicalOrderMap[followerAccount.Name].ContainsKey(logicalKey))
 							{
 								Order logicalFollower = logicalOrderMap[followerAccount.Name][logicalKey];
 								if (logicalFollower != null && !Order.IsTerminalState(logicalFollower.OrderState))
 								{
-									follower = logicalFollower;
-									map[masterKey] = follower;
-									LogThreadSafe("RELINK MASTER ORDER | " + followerAccount.Name + " | logical=" + logicalKey + " | followerOrder=" + follower.Name + " | state=" + follower.OrderState.ToString());
+									followerOrder = logicalFollower;
+									map[masterKey] = followerOrder;
+									LogThreadSafe("RELINK MASTER ORDER | " + followerAccount.Name + " | logical=" + logicalKey + " | followerOrder=" + followerOrder.Name + " | state=" + followerOrder.OrderState.ToString());
 								}
 								else
 								{
@@ -565,7 +565,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 								}
 							}
 
-								if (follower == null)
+								if (followerOrder == null)
 								{
 									SubmitReplica(followerAccount, masterOrder, masterKey, logicalKey);
 								}
@@ -573,13 +573,13 @@ namespace NinjaTrader.NinjaScript.AddOns
 								{
 									if (!isProtectiveOrder)
 									{
-										SyncWorkingOrder(followerAccount, masterOrder, follower);
+										SyncWorkingOrder(followerAccount, masterOrder, followerOrder);
 									}
 									else
 									{
 										if (FollowerUsesMasterProtection(followerAccount))
 										{
-											SyncProtectiveOrderPrices(followerAccount, masterOrder, follower);
+											SyncProtectiveOrderPrices(followerAccount, masterOrder, followerOrder);
 										}
 										else
 										{
@@ -785,7 +785,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				// Same sign and a smaller size is a reduction. A post of 0 is treated as
 				// same-sign, so a full close counts. Example: pre +3, post 0 is a reduction; pre
 				// +2, post -3 is a reversal.
-				bool reductionOrReverseCandidate = (masterPreSigned != 0 &&
+				bool reductionCandidate = (masterPreSigned != 0 &&
 					Math.Sign(masterPreSigned) == Math.Sign(masterPostSigned == 0 ? masterPreSigned : masterPostSigned) &&
 					Math.Abs(masterPostSigned) < Math.Abs(masterPreSigned));
 
@@ -795,7 +795,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
 				// Entrada pura / aumento no va por Execution.
 				// Se deja exclusivamente a PositionUpdate para evitar doble orden.
-				if (!reductionOrReverseCandidate && !reverseCandidate)
+				if (!reductionCandidate && !reverseCandidate)
 				{
 					LogThreadSafe("MASTER EXECUTION ENTRY/INCREASE -> POSITIONUPDATE | " +
 						execution.Instrument.FullName + " | pre=" + masterPreSigned +

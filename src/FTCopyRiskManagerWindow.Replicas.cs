@@ -135,7 +135,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                         if (!IsReducingOrderForCurrentPosition(follower, o)) continue;
                         // Skips the other legs of this follower's own OCO group for the master
                         // order, so a second leg of the same bracket is not counted against the
-                        // first. This string must be built the same way as ocoNameF in
+                        // first. This string must be built the same way as followerOco in
                         // SubmitReplica, or the skip never matches.
                         if (!string.IsNullOrWhiteSpace(followerOco) && !string.IsNullOrWhiteSpace(o.Oco) &&
                             string.Equals(o.Oco, followerOco, StringComparison.OrdinalIgnoreCase))
@@ -391,17 +391,17 @@ namespace NinjaTrader.NinjaScript.AddOns
 
             // The OCO id is prefixed per follower, so the same master group on several followers
             // never shares one OCO.
-            string ocoNameF = string.IsNullOrWhiteSpace(masterOrder.Oco) ? string.Empty : "FT_" + follower.Name + "_" + Sanitize(masterOrder.Oco);
-            string orderNameF = NaturalReplicaName(masterOrder, "Order");
+            string followerOco = string.IsNullOrWhiteSpace(masterOrder.Oco) ? string.Empty : "FT_" + follower.Name + "_" + Sanitize(masterOrder.Oco);
+            string replicaName = NaturalReplicaName(masterOrder, "Order");
             // Non-GTD orders get the platform's maximum date as their GTD value.
-            DateTime gtdF = masterOrder.TimeInForce == TimeInForce.Gtd ? masterOrder.Gtd : NinjaTrader.Core.Globals.MaxDate;
+            DateTime replicaGtd = masterOrder.TimeInForce == TimeInForce.Gtd ? masterOrder.Gtd : NinjaTrader.Core.Globals.MaxDate;
             try
             {
                 const OrderEntry entryF = OrderEntry.Manual;
                 LogThreadSafe("CREATE REPLICA -> " + follower.Name + " | " + masterOrder.Instrument.FullName + " | " + masterOrder.OrderAction.ToString() + " " + masterOrder.OrderType.ToString() + " | qty=" + safeQty.ToString());
                 Order copy = follower.CreateOrder(masterOrder.Instrument, masterOrder.OrderAction, masterOrder.OrderType,
                     entryF, masterOrder.TimeInForce, safeQty, masterOrder.LimitPrice, masterOrder.StopPrice,
-                    ocoNameF, orderNameF, gtdF, null);
+                    followerOco, replicaName, replicaGtd, null);
                 if (copy == null)
                 {
                     LogThreadSafe("ERROR CreateOrder devolvió NULL -> " + follower.Name);

@@ -405,11 +405,11 @@ namespace NinjaTrader.NinjaScript.AddOns
                 }
             }
 
-            string ntCopiedName = NaturalReplicaName(null, "Entry");
+            string deltaEntryName = NaturalReplicaName(null, "Entry");
             try
             {
                 Order replica = follower.CreateOrder(instrument, action, OrderType.Market, OrderEntry.Manual, TimeInForce.Day,
-                    followerDeltaQty, 0, 0, string.Empty, ntCopiedName, Globals.MaxDate, null);
+                    followerDeltaQty, 0, 0, string.Empty, deltaEntryName, Globals.MaxDate, null);
                 if (replica == null) return;
                 // The order is registered before Submit so that updates raised by the submission
                 // can already be matched to a copier-owned order.

@@ -72,7 +72,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 		private readonly Dictionary<string, System.Windows.Controls.Border> followerStatusBadges = new Dictionary<string, System.Windows.Controls.Border>(StringComparer.OrdinalIgnoreCase);
 		private readonly Dictionary<string, int> activeFollowerRatios = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 		// Last row state by account name, kept across RenderFollowerRows calls.
-		private readonly Dictionary<string,bool> oldState = new Dictionary<string,bool>(StringComparer.OrdinalIgnoreCase);
+		private readonly Dictionary<string,bool> oldChecked = new Dictionary<string,bool>(StringComparer.OrdinalIgnoreCase);
 		private readonly Dictionary<string,int> oldRatios = new Dictionary<string,int>(StringComparer.OrdinalIgnoreCase);
 		private readonly Dictionary<string,string> oldRiskClosed = new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
 		private readonly Dictionary<string,string> oldRiskFloating = new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
