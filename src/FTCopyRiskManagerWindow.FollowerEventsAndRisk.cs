@@ -312,7 +312,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             if ((current > 0 && sellAction) || (current < 0 && buyAction))
                 return Math.Abs(current);
 
-            double existingPending = 0;
+            int existingPending = 0;
             try
             {
                 // Every live same-direction order counts here, including orders with a cancel or
@@ -346,7 +346,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             }
 
             // Example: short 1, a working sell of 3 with 1 filled, and qty 2 give 1 + 2 + 2 = 5.
-            return Math.Abs(current) + (int)existingPending + Math.Max(0, qty);
+            return Math.Abs(current) + existingPending + Math.Max(0, qty);
         }
 
         private bool TryGetAccountPnl(NinjaTrader.Cbi.Account account, out double realized, out double unrealized)
@@ -415,7 +415,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 return pastZero > 0 ? pastZero : currentAbs;
             }
 
-            double existingPending = 0;
+            int existingPending = 0;
             try
             {
                 lock (account.Orders)
@@ -445,7 +445,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             }
 
             int currentRemaining = Math.Max(0, order.Quantity - order.Filled);
-            return currentAbs + (int)existingPending + currentRemaining;
+            return currentAbs + existingPending + currentRemaining;
         }
 
         private int GetProjectedMasterExposureExcludingCurrent(NinjaTrader.Cbi.Order order)
@@ -465,7 +465,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 return pastZero > 0 ? pastZero : current;
             }
 
-            double masterPending = 0;
+            int masterPending = 0;
             try
             {
                 lock (master.Orders)
@@ -491,7 +491,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             }
 
             int remaining = Math.Max(0, order.Quantity - order.Filled);
-            return current + (int)masterPending + remaining;
+            return current + masterPending + remaining;
         }
 
         private void CancelRiskWorkingOrders(NinjaTrader.Cbi.Account account, List<NinjaTrader.Cbi.Instrument> instruments)

@@ -25,10 +25,8 @@ namespace NinjaTrader.NinjaScript.AddOns
             SolidColorBrush darkText = new SolidColorBrush(Color.FromRgb(24, 35, 58));
             SolidColorBrush muted = new SolidColorBrush(Color.FromRgb(86, 104, 136));
             SolidColorBrush border = new SolidColorBrush(Color.FromRgb(211, 221, 238));
-            SolidColorBrush greenTxt = new SolidColorBrush(Color.FromRgb(22, 163, 74));
             SolidColorBrush red = new SolidColorBrush(Color.FromRgb(220, 38, 38));
             SolidColorBrush blue = new SolidColorBrush(Color.FromRgb(38, 99, 235));
-            SolidColorBrush blueTxt = new SolidColorBrush(Color.FromRgb(64, 182, 255));
 
             // Background paints only inside the 16 px margin, so the band outside it shows
             // whatever is behind the grid.

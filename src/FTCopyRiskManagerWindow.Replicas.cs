@@ -397,10 +397,9 @@ namespace NinjaTrader.NinjaScript.AddOns
             DateTime replicaGtd = masterOrder.TimeInForce == TimeInForce.Gtd ? masterOrder.Gtd : NinjaTrader.Core.Globals.MaxDate;
             try
             {
-                const OrderEntry entryF = OrderEntry.Manual;
                 LogThreadSafe("CREATE REPLICA -> " + follower.Name + " | " + masterOrder.Instrument.FullName + " | " + masterOrder.OrderAction.ToString() + " " + masterOrder.OrderType.ToString() + " | qty=" + safeQty.ToString());
                 Order copy = follower.CreateOrder(masterOrder.Instrument, masterOrder.OrderAction, masterOrder.OrderType,
-                    entryF, masterOrder.TimeInForce, safeQty, masterOrder.LimitPrice, masterOrder.StopPrice,
+                    OrderEntry.Manual, masterOrder.TimeInForce, safeQty, masterOrder.LimitPrice, masterOrder.StopPrice,
                     followerOco, replicaName, replicaGtd, null);
                 if (copy == null)
                 {
@@ -607,20 +606,19 @@ namespace NinjaTrader.NinjaScript.AddOns
             Position fp = FindPosition(follower, masterOrder.Instrument);
             int followerPos = SignedQty(fp);
 
-            int share = requestedQty;
-            if (share <= 0) return 0;
+            if (requestedQty <= 0) return 0;
 
             bool isBuyLike = masterOrder.OrderAction == OrderAction.Buy || masterOrder.OrderAction == OrderAction.BuyToCover;
             bool isSellLike = masterOrder.OrderAction == OrderAction.Sell || masterOrder.OrderAction == OrderAction.SellShort;
 
-            if (isBuyLike && followerPos < 0) return Math.Min(share, Math.Abs(followerPos));
-            if (isSellLike && followerPos > 0) return Math.Min(share, followerPos);
+            if (isBuyLike && followerPos < 0) return Math.Min(requestedQty, Math.Abs(followerPos));
+            if (isSellLike && followerPos > 0) return Math.Min(requestedQty, followerPos);
 
             Position mp = FindPosition(master, masterOrder.Instrument);
             int masterPos = SignedQty(mp);
             if (followerPos != 0 && masterPos != 0 && Math.Sign(followerPos) != Math.Sign(masterPos)) return 0;
 
-            return share;
+            return requestedQty;
         }
 
         /// <summary>
